@@ -1,0 +1,8 @@
+namespace RestApiClient.Console.Core;
+
+public enum PolicyDecisionEnum
+{
+    Allow = 0,
+    Unknown,
+    Deny,
+}

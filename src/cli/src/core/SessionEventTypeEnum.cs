@@ -1,0 +1,8 @@
+namespace RestApiClient.Console.Core;
+
+public enum SessionEventTypeEnum
+{
+    SessionStarted = 0,
+    SessionEnded,
+    Invoke,
+}
