@@ -22,7 +22,7 @@ public static class PolicyCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(ExitCodes.Usage, "sous-commande policy manquante (check, allow, deny, redact, remove, list).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande policy manquante (check, allow, deny, redact, remove, list).");
         }
 
         string sub = args[0];
@@ -51,7 +51,7 @@ public static class PolicyCommand
             case "list":
                 return List(catalog, rest.Contains("--json"));
             default:
-                throw new CliException(ExitCodes.Usage, "sous-commande policy inconnue : " + sub);
+                throw new CliException(ExitCodes.UsageError, "sous-commande policy inconnue : " + sub);
         }
     }
 
@@ -73,7 +73,7 @@ public static class PolicyCommand
     {
         if (args.Count != 3)
         {
-            throw new CliException(ExitCodes.Usage, "usage : " + usage);
+            throw new CliException(ExitCodes.UsageError, "usage : " + usage);
         }
 
         string path = args[2].Trim();
@@ -83,7 +83,7 @@ public static class PolicyCommand
             if (!path.StartsWith('/') && !path.StartsWith('*'))
             {
                 throw new CliException(
-                    ExitCodes.Usage,
+                    ExitCodes.UsageError,
                     $"motif de chemin refusé : « {path} » ne peut correspondre à aucun appel — le chemin "
                     + "comparé commence toujours par `/` (E03). Écrire `/" + path + "` ou `*" + path + "`.");
             }
@@ -113,7 +113,7 @@ public static class PolicyCommand
             {
                 if (i + 1 >= args.Count)
                 {
-                    throw new CliException(ExitCodes.Usage, "valeur manquante pour --mask.");
+                    throw new CliException(ExitCodes.UsageError, "valeur manquante pour --mask.");
                 }
 
                 masks.Add(RedactionSpec.Parse(args[++i]));
@@ -142,7 +142,7 @@ public static class PolicyCommand
     {
         if (args.Count != 3)
         {
-            throw new CliException(ExitCodes.Usage, "usage : policy check <service> <méthode> <chemin>");
+            throw new CliException(ExitCodes.UsageError, "usage : policy check <service> <méthode> <chemin>");
         }
 
         var (ns, local) = catalog.ResolvePolicyScope(args[0]);
@@ -161,8 +161,8 @@ public static class PolicyCommand
         return eval.Decision switch
         {
             PolicyDecisionEnum.Allow => ExitCodes.Success,
-            PolicyDecisionEnum.Deny => ExitCodes.Deny,
-            _ => ExitCodes.PolicyDecision
+            PolicyDecisionEnum.Deny => ExitCodes.Denied,
+            _ => ExitCodes.ApprovalRequired
         };
     }
 

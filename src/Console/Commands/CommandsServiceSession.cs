@@ -24,7 +24,7 @@ public static class ServiceCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(ExitCodes.Usage, "sous-commande service manquante (add, remove, list, test).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande service manquante (add, remove, list, test).");
         }
 
         string sub = args[0];
@@ -41,7 +41,7 @@ public static class ServiceCommand
             "remove" => Remove(catalog, rest),
             "list" => List(catalog, rest.Contains("--json")),
             "test" => Test(catalog, sessionId, rest),
-            _ => throw new CliException(ExitCodes.Usage, "sous-commande service inconnue : " + sub)
+            _ => throw new CliException(ExitCodes.UsageError, "sous-commande service inconnue : " + sub)
         };
     }
 
@@ -89,7 +89,7 @@ public static class ServiceCommand
                     if (colon <= 0)
                     {
                         throw new CliException(
-                            ExitCodes.Usage, "valeur de --header invalide : " + raw + " (attendu \"Nom: valeur\").");
+                            ExitCodes.UsageError, "valeur de --header invalide : " + raw + " (attendu \"Nom: valeur\").");
                     }
 
                     headers[raw[..colon].Trim()] = raw[(colon + 1)..].Trim();
@@ -102,7 +102,7 @@ public static class ServiceCommand
                     }
                     else
                     {
-                        throw new CliException(ExitCodes.Usage, "argument inconnu pour service add : " + args[i]);
+                        throw new CliException(ExitCodes.UsageError, "argument inconnu pour service add : " + args[i]);
                     }
 
                     break;
@@ -112,7 +112,7 @@ public static class ServiceCommand
         if (name == null || url == null)
         {
             throw new CliException(
-                ExitCodes.Usage,
+                ExitCodes.UsageError,
                 "usage : service add <nom>|<espace>/<nom> --base-url <url> [--base-path <chemin>] [--auth none|basic|bearer|api-key]\n"
                 + "        auth basic   : --user <utilisateur> --password-stdin\n"
                 + "        auth bearer  : --token-stdin\n"
@@ -122,7 +122,7 @@ public static class ServiceCommand
         if (!Uri.TryCreate(url, UriKind.Absolute, out var parsedUrl) ||
             parsedUrl.Scheme is not ("http" or "https"))
         {
-            throw new CliException(ExitCodes.Usage, "valeur de --base-url invalide : " + url + " (url http/https attendue).");
+            throw new CliException(ExitCodes.UsageError, "valeur de --base-url invalide : " + url + " (url http/https attendue).");
         }
 
         // Norme R16 (spéc. 6.1) du chemin de base : un chemin Windows absolu est refusé.
@@ -170,7 +170,7 @@ public static class ServiceCommand
             "basic" => AuthMethodEnum.Basic,
             "bearer" => AuthMethodEnum.Bearer,
             "api-key" => AuthMethodEnum.ApiKey,
-            _ => throw new CliException(ExitCodes.Usage, "valeur de --auth invalide : " + auth + " (none, basic, bearer, api-key).")
+            _ => throw new CliException(ExitCodes.UsageError, "valeur de --auth invalide : " + auth + " (none, basic, bearer, api-key).")
         };
 
     private static string AuthLabel(AuthMethodEnum method) => method == AuthMethodEnum.ApiKey ? "api-key" : method.ToString().ToLowerInvariant();
@@ -189,7 +189,7 @@ public static class ServiceCommand
                 if (userName != null || passwordFromStdin || tokenFromStdin || apiKeyHeader != null)
                 {
                     throw new CliException(
-                        ExitCodes.Usage,
+                        ExitCodes.UsageError,
                         "--user, --password-stdin, --token-stdin et --api-key-header exigent --auth basic|bearer|api-key.");
                 }
                 return null;
@@ -198,7 +198,7 @@ public static class ServiceCommand
                 if (userName == null || !passwordFromStdin || tokenFromStdin)
                 {
                     throw new CliException(
-                        ExitCodes.Usage,
+                        ExitCodes.UsageError,
                         "auth basic : --user <utilisateur> et --password-stdin requis (sans --token-stdin).");
                 }
                 return new ServiceCredential { UserName = userName, Password = ReadSecretFromStdin("mot de passe") };
@@ -207,7 +207,7 @@ public static class ServiceCommand
                 if (!tokenFromStdin || userName != null || passwordFromStdin || apiKeyHeader != null)
                 {
                     throw new CliException(
-                        ExitCodes.Usage,
+                        ExitCodes.UsageError,
                         "auth bearer : --token-stdin requis (sans --user, --password-stdin ni --api-key-header).");
                 }
                 return new ServiceCredential { Token = ReadSecretFromStdin("jeton") };
@@ -216,7 +216,7 @@ public static class ServiceCommand
                 if (!tokenFromStdin || userName != null || passwordFromStdin)
                 {
                     throw new CliException(
-                        ExitCodes.Usage,
+                        ExitCodes.UsageError,
                         "auth api-key : --token-stdin requis (sans --user ni --password-stdin).");
                 }
                 return new ServiceCredential { Token = ReadSecretFromStdin("clé d'api") };
@@ -227,7 +227,7 @@ public static class ServiceCommand
     {
         if (args.Count != 1)
         {
-            throw new CliException(ExitCodes.Usage, "usage : service remove <nom>|<espace>/<nom>");
+            throw new CliException(ExitCodes.UsageError, "usage : service remove <nom>|<espace>/<nom>");
         }
 
         var hit = catalog.TryResolveService(args[0]);
@@ -254,8 +254,8 @@ public static class ServiceCommand
         if (json)
         {
             var all = catalog.Services().ToDictionary(
-                e => e.ns.Qualify(e.local),
-                e => e.service,
+                e => e.Namespace.Qualify(e.Name),
+                e => e.Service,
                 StringComparer.Ordinal);
             Terminal.Out(JsonSerializer.Serialize(all, JsonDefaults.Output));
             return ExitCodes.Success;
@@ -303,13 +303,13 @@ public static class ServiceCommand
             }
             else
             {
-                throw new CliException(ExitCodes.Usage, "argument inconnu pour service test : " + args[i]);
+                throw new CliException(ExitCodes.UsageError, "argument inconnu pour service test : " + args[i]);
             }
         }
 
         if (spec == null)
         {
-            throw new CliException(ExitCodes.Usage, "usage : service test <nom>|<espace>/<nom> [--path <chemin>]");
+            throw new CliException(ExitCodes.UsageError, "usage : service test <nom>|<espace>/<nom> [--path <chemin>]");
         }
 
         var (ns, local) = catalog.ResolveService(spec);
@@ -340,7 +340,7 @@ public static class ServiceCommand
                 null);
             store.Touch(session);
             throw new CliException(
-                ExitCodes.Deny, "test refusé par la politique (deny : " + eval.MatchedRule!.Display() + ").");
+                ExitCodes.Denied, "test refusé par la politique (deny : " + eval.MatchedRule!.Display() + ").");
         }
 
         var credential = serviceConfig.AuthMethod == AuthMethodEnum.None ? null : ns.Credentials.Require(local);
@@ -392,21 +392,21 @@ public static class ServiceCommand
             string value = System.Console.In.ReadToEnd().TrimStart('\uFEFF').TrimEnd('\r', '\n');
             if (value.Length == 0)
             {
-                throw new CliException(ExitCodes.Usage, label + " vide reçu sur stdin.");
+                throw new CliException(ExitCodes.UsageError, label + " vide reçu sur stdin.");
             }
 
             return value;
         }
 
         throw new CliException(
-            ExitCodes.Usage, label + " attendu sur l'entrée standard (ex. `echo … | restapi-client service add …`).");
+            ExitCodes.UsageError, label + " attendu sur l'entrée standard (ex. `echo … | restapi-client service add …`).");
     }
 
     private static string NextValue(IReadOnlyList<string> args, ref int index, string option)
     {
         if (index + 1 >= args.Count)
         {
-            throw new CliException(ExitCodes.Usage, "valeur manquante pour " + option + ".");
+            throw new CliException(ExitCodes.UsageError, "valeur manquante pour " + option + ".");
         }
 
         return args[++index];

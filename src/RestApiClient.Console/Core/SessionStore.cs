@@ -66,7 +66,7 @@ public sealed partial class SessionStore
         catch (JsonException exception)
         {
             throw new CliException(
-                ExitCode.Internal,
+                ExitCodes.ConfigurationError,
                 $"index de sessions invalide ({IndexFilePath}) : {exception.Message}"
             );
         }
@@ -129,7 +129,7 @@ public sealed partial class SessionStore
         if (existing.EndedAt.HasValue)
         {
             throw new CliException(
-                ExitCode.Input,
+                ExitCodes.UsageError,
                 $"la session {id} est terminée et ne peut pas être réutilisée — choisir un autre identifiant."
             );
         }
@@ -151,14 +151,14 @@ public sealed partial class SessionStore
             if (!ValidIdRegex().IsMatch(id))
             {
                 throw new CliException(
-                    ExitCode.Input,
+                    ExitCodes.UsageError,
                     $"identifiant de session invalide : {id} (1 à 64 caractères parmi [a-zA-Z0-9_-])."
                 );
             }
 
             if (explicitStart && Find(id) != null)
             {
-                throw new CliException(ExitCode.Input, $"la session {id} existe déjà.");
+                throw new CliException(ExitCodes.UsageError, $"la session {id} existe déjà.");
             }
         }
         else

@@ -48,7 +48,7 @@ public readonly record struct QualifiedName
 
         if (text.Length == 0)
         {
-            throw new CliException(ExitCode.ProgrammingError, $"{kind} vide.");
+            throw new CliException(ExitCodes.UsageError, $"{kind} vide.");
         }
 
         int slash = text.IndexOf(Separator);
@@ -65,7 +65,7 @@ public readonly record struct QualifiedName
         if (ns.Length == 0 || name.Length == 0 || name.Contains(Separator))
         {
             throw new CliException(
-                ExitCode.ProgrammingError,
+                ExitCodes.UsageError,
                 $"{kind} invalide : {reference} (forme attendue : <nom> ou <espace>/<nom>, un seul `/`)."
             );
         }

@@ -40,7 +40,7 @@ public static class RequestPath
             return;
         }
         throw new CliException(
-            ExitCode.ProgrammingError,
+            ExitCodes.UsageError,
             $"{what} refusé : « {value} » est un chemin Windows, pas un chemin d'URL. " +
             "Git Bash (MSYS) réécrit ainsi tout argument ressemblant à un chemin POSIX absolu. " +
             "Reprendre en préfixant l'appel de `MSYS_NO_PATHCONV=1`, en doublant la barre oblique de tête (`//client/v4`), " +
@@ -130,7 +130,7 @@ public static class RequestPath
         if (HasAmbiguousEncoding(path))
         {
             throw new CliException(
-                ExitCode.ProgrammingError,
+                ExitCodes.UsageError,
                 $"{what} refusé : séparateur ou point percent-encodé (%2e, %2f, %5c) — " +
                 "le serveur et le client ne l'interprètent pas de la même façon.");
         }

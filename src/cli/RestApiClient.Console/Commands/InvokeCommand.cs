@@ -109,7 +109,7 @@ public static class InvokeCommand
         for (; ; )
         {
             string requestUrl = RestRunner.BuildUrl(config, currentPath);
-            ServiceCredential? credential = config.AuthMethod == AuthMethod.none
+            ServiceCredential? credential = config.AuthMethod == AuthMethodEnum.None
                 ? null : @namespace.Credentials.Require(actual);
             usedCredentials.Add(credential!);
             execution = RestRunner.Execute(config, credential, currentMethod, requestUrl, currentBody,
