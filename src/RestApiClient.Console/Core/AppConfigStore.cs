@@ -7,17 +7,16 @@ namespace RestApiClient.Console.Core;
 /// Absent, la configuration est vide et rien n'est écrit avant le premier enregistrement.
 /// </summary>
 public sealed class AppConfigStore {
-    public const string FileName = "config.json";
+    private const string FileName = "config.json";
 
-    public string Directory { get; }
-    public AppConfig Config { get; }
+    private readonly string _directory;
 
     private AppConfigStore(string directory, AppConfig config) {
-        Directory = directory;
+        _directory = directory;
         Config = config;
     }
 
-    public string FilePath => Path.Combine(Directory, FileName);
+    public AppConfig Config { get; }
 
     public static AppConfigStore Load(string directory) {
         string path = Path.Combine(directory, FileName);
@@ -33,7 +32,7 @@ public sealed class AppConfigStore {
     }
 
     public void Save() {
-        System.IO.Directory.CreateDirectory(Directory);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(Config, JsonDefaults.Files) + System.Environment.NewLine);
+        Directory.CreateDirectory(_directory);
+        File.WriteAllText(Path.Combine(_directory, FileName), JsonSerializer.Serialize(Config, JsonDefaults.Files) + System.Environment.NewLine);
     }
 }

@@ -7,22 +7,19 @@ namespace RestApiClient.Console.Core;
 /// listes allow, deny et redact. Réécrit à chaque mutation.
 /// </summary>
 public sealed class PolicyStore {
-    public const string FileName = "policies.json";
+    private const string FileName = "policies.json";
 
+    private readonly string _directory;
+    /// <summary>Nom de l'espace, cité par les messages.</summary>
+    private readonly string _name;
     private readonly PolicyFile _file;
 
     private PolicyStore(string directory, string name, PolicyFile file) {
-        Directory = directory;
-        Name = name;
+        _directory = directory;
+        _name = name;
         _file = file;
     }
 
-    public string Directory { get; }
-
-    /// <summary>Nom de l'espace, cité par les messages.</summary>
-    public string Name { get; }
-
-    public string FilePath => Path.Combine(Directory, FileName);
     public List<PolicyRule> Allow => _file.Allow;
     public List<PolicyRule> Deny => _file.Deny;
     public List<PolicyRule> Redact => _file.Redact;
@@ -52,17 +49,16 @@ public sealed class PolicyStore {
             _ => Redact
         };
         PolicyRule? existing = rules.FirstOrDefault(candidate => Same(candidate, rule));
-        if (existing is not null && list != PolicyListEnum.Redact) {
-            Terminal.Diagnostic($"règle {label} déjà présente dans l'espace {Name} : {rule.Display()}");
-            return;
-        }
-        if (existing is not null) {
+        if (existing is null) {
+            rules.Add(rule);
+        } else if (list == PolicyListEnum.Redact) {
             existing.Redactions = rule.Redactions;
         } else {
-            rules.Add(rule);
+            Terminal.Diagnostic($"règle {label} déjà présente dans l'espace {_name} : {rule.Display()}");
+            return;
         }
         Save();
-        Terminal.Diagnostic($"règle {label} {(existing is null ? "ajoutée" : "mise à jour")} dans l'espace {Name} : {rule.DisplayDetailed()}");
+        Terminal.Diagnostic($"règle {label} {(existing is null ? "ajoutée" : "mise à jour")} dans l'espace {_name} : {rule.DisplayDetailed()}");
     }
 
     /// <summary>Supprime la règle de même service, méthodes et chemin, quelle que soit sa liste.</summary>
@@ -71,16 +67,16 @@ public sealed class PolicyStore {
             + Deny.RemoveAll(candidate => Same(candidate, rule))
             + Redact.RemoveAll(candidate => Same(candidate, rule));
         if (removed == 0) {
-            Terminal.Diagnostic($"aucune règle {rule.Display()} dans l'espace {Name} — rien à supprimer.");
+            Terminal.Diagnostic($"aucune règle {rule.Display()} dans l'espace {_name} — rien à supprimer.");
             return;
         }
         Save();
-        Terminal.Diagnostic($"règle supprimée de l'espace {Name} : {rule.Display()}");
+        Terminal.Diagnostic($"règle supprimée de l'espace {_name} : {rule.Display()}");
     }
 
-    public void Save() {
-        System.IO.Directory.CreateDirectory(Directory);
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(_file, JsonDefaults.Files) + System.Environment.NewLine);
+    private void Save() {
+        Directory.CreateDirectory(_directory);
+        File.WriteAllText(Path.Combine(_directory, FileName), JsonSerializer.Serialize(_file, JsonDefaults.Files) + System.Environment.NewLine);
     }
 
     private static bool Same(PolicyRule a, PolicyRule b) =>

@@ -4,8 +4,6 @@ namespace RestApiClient.Console.Core;
 
 /// <summary>Service cible déclaré par <c>service add</c> ; ses secrets vivent dans credentials.json.</summary>
 public sealed class ServiceConfig {
-    public const string DefaultApiKeyHeader = "X-API-Key";
-
     public required string BaseUrl { get; set; }
     public string? BasePath { get; set; }
     public AuthMethodEnum AuthMethod { get; set; }
@@ -16,7 +14,7 @@ public sealed class ServiceConfig {
     /// <summary>En-têtes ajoutés à chaque appel.</summary>
     public Dictionary<string, string>? DefaultHeaders { get; set; }
 
-    /// <summary>En-tête déclaré, sinon <see cref="DefaultApiKeyHeader"/>.</summary>
+    /// <summary>En-tête déclaré, sinon <c>X-API-Key</c>.</summary>
     [JsonIgnore]
-    public string EffectiveApiKeyHeader => string.IsNullOrWhiteSpace(ApiKeyHeader) ? DefaultApiKeyHeader : ApiKeyHeader;
+    public string EffectiveApiKeyHeader => string.IsNullOrWhiteSpace(ApiKeyHeader) ? "X-API-Key" : ApiKeyHeader;
 }
