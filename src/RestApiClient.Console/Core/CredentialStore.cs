@@ -54,7 +54,14 @@ public sealed class CredentialStore {
     public void Save() {
         System.IO.Directory.CreateDirectory(Directory);
         CredentialFile file = new() { Credentials = Credentials };
-        File.WriteAllText(FilePath, JsonSerializer.Serialize(file, JsonDefaults.Files) + System.Environment.NewLine);
+        FileStreamOptions options = new() { Mode = FileMode.Create, Access = FileAccess.Write };
+        if (!OperatingSystem.IsWindows()) {
+            // 0600 dès la création : les secrets ne passent jamais par les droits par défaut
+            options.UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite;
+        }
+        using (StreamWriter writer = new(FilePath, options)) {
+            writer.Write(JsonSerializer.Serialize(file, JsonDefaults.Files) + System.Environment.NewLine);
+        }
         HardenPermissions();
     }
 

@@ -24,7 +24,7 @@ public static class RestMethods {
   /// </summary>
   public static List<string> ParseList(string raw) {
     raw = raw.Trim();
-    if (raw.Length == 0) {
+    if (raw.Replace(",", "").Trim().Length == 0) {
       throw new CliException(252, "liste de méthodes vide.");
     }
     if (raw == "*") {

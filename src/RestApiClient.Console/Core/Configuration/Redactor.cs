@@ -138,7 +138,10 @@ public static class Redactor
                     }
                     break;
                 case "payload-response":
-                    responseBody = MaskValue(responseBody, patterns);
+                    if (responseBody is not null)
+                    {
+                        responseBody = MaskValue(responseBody, patterns);
+                    }
                     break;
                 default:
                     // champ validé par IsValidField = "header-" + nom non vide
