@@ -34,7 +34,7 @@ public static class InvokeCommand
                     string raw = NextValue(args, ref index, "--timeout");
                     if (!int.TryParse(raw, out int seconds) || seconds < 0)
                     {
-                        throw new CliException(252,
+                        throw new CliException(ExitCodes.UsageError,
                             $"valeur de --timeout invalide : {raw} (secondes ≥ 0 ; 0 = illimité).");
                     }
                     timeoutOverride = seconds;
@@ -43,21 +43,21 @@ public static class InvokeCommand
                 case "--json": json = true; break;
                 case "--once": once = true; break;
                 default:
-                    throw new CliException(252, $"option inconnue pour invoke : {args[index]}");
+                    throw new CliException(ExitCodes.UsageError, $"option inconnue pour invoke : {args[index]}");
             }
         }
 
         if (service is null)
         {
-            throw new CliException(252, "option --service requise.");
+            throw new CliException(ExitCodes.UsageError, "option --service requise.");
         }
         if (method is null)
         {
-            throw new CliException(252, "option --method requise.");
+            throw new CliException(ExitCodes.UsageError, "option --method requise.");
         }
         if (rawPath is null)
         {
-            throw new CliException(252, "option --path requise.");
+            throw new CliException(ExitCodes.UsageError, "option --path requise.");
         }
 
         body = ResolveBody(body, bodyFile, bodyFromStdin);
@@ -88,13 +88,13 @@ public static class InvokeCommand
         if (current.Decision == PolicyDecisionEnum.Deny)
         {
             Terminal.Diagnostic($"appel refusé par la politique (deny : {current.MatchedRule!.Display()}, espace {@namespace.Name}).");
-            return EmitRefusal(json, session, sessions, namespacedService, currentMethod, currentPath, body, RestRunner.BuildUrl(config, currentPath), current, once, 0, declaredCredentials, redirectRedactRules, 254);
+            return EmitRefusal(json, session, sessions, namespacedService, currentMethod, currentPath, body, RestRunner.BuildUrl(config, currentPath), current, once, 0, declaredCredentials, redirectRedactRules, ExitCodes.Denied);
         }
 
         if (current.Decision == PolicyDecisionEnum.Unknown && !once)
         {
             ReportUnknown(namespacedService, currentMethod, Redactor.MaskPath(PolicyPath(currentPath), redirectRedactRules, declaredCredentials), false);
-            return EmitRefusal(json, session, sessions, namespacedService, currentMethod, currentPath, body, RestRunner.BuildUrl(config, currentPath), current, once, 0, declaredCredentials, redirectRedactRules, 253);
+            return EmitRefusal(json, session, sessions, namespacedService, currentMethod, currentPath, body, RestRunner.BuildUrl(config, currentPath), current, once, 0, declaredCredentials, redirectRedactRules, ExitCodes.ApprovalRequired);
         }
 
         if (current.Decision == PolicyDecisionEnum.Unknown)
@@ -130,7 +130,7 @@ public static class InvokeCommand
                 sessions.Touch(session);
                 Terminal.Diagnostic($"aucune réponse après {timeout.TotalSeconds:0} s — délai dépassé. Augmentez --timeout (0 = illimité).");
                 EmitResultJson(json, namespacedService, currentMethod, loggedPath, view, current, null, "", hop, execution.DurationMs, timedOut: true);
-                return 251;
+                return ExitCodes.Timeout;
             }
 
             int status = execution.StatusCode!.Value;
@@ -169,7 +169,7 @@ public static class InvokeCommand
                 Terminal.Diagnostic($"redirection refusée par la politique (deny : {nextEvaluation.MatchedRule!.Display()}, espace {nextNamespace.Name}) : {maskedLocation}");
                 return EmitRefusal(json, session, sessions, nextNamespaced, nextMethod, redirectDestination,
                     nextKeepBody ? currentBody : null, maskedLocation, nextEvaluation, once, hop + 1, usedCredentials,
-                    nextRedirectRedactRules, 254);
+                    nextRedirectRedactRules, ExitCodes.Denied);
             }
             if (nextEvaluation.Decision == PolicyDecisionEnum.Unknown && !once)
             {
@@ -178,7 +178,7 @@ public static class InvokeCommand
                     Redactor.MaskPath(PolicyPath(redirectDestination), nextRedirectRedactRules, usedCredentials), true);
                 return EmitRefusal(json, session, sessions, nextNamespaced, nextMethod, redirectDestination,
                     nextKeepBody ? currentBody : null, maskedLocation, nextEvaluation, once, hop + 1, usedCredentials,
-                    nextRedirectRedactRules, 253);
+                    nextRedirectRedactRules, ExitCodes.ApprovalRequired);
             }
             Terminal.Diagnostic($"redirection {status} → {maskedLocation}");
 
@@ -327,7 +327,7 @@ public static class InvokeCommand
         {
             if (!item.Contains('='))
             {
-                throw new CliException(252, $"valeur de --query invalide : {item} (attendu clé=valeur).");
+                throw new CliException(ExitCodes.UsageError, $"valeur de --query invalide : {item} (attendu clé=valeur).");
             }
             normalized += (normalized.Contains('?') ? "&" : "?") + item;
         }
@@ -343,13 +343,13 @@ public static class InvokeCommand
         int options = (body is not null ? 1 : 0) + (bodyFile is not null ? 1 : 0) + (bodyFromStdin ? 1 : 0);
         if (options > 1)
         {
-            throw new CliException(252, "choisir une seule source de corps : --body, --body-file ou --body-stdin.");
+            throw new CliException(ExitCodes.UsageError, "choisir une seule source de corps : --body, --body-file ou --body-stdin.");
         }
         if (bodyFile is not null)
         {
             if (!File.Exists(bodyFile))
             {
-                throw new CliException(250, $"fichier de corps introuvable : {bodyFile}");
+                throw new CliException(ExitCodes.ConfigurationError, $"fichier de corps introuvable : {bodyFile}");
             }
             return File.ReadAllText(bodyFile);
         }
@@ -357,7 +357,7 @@ public static class InvokeCommand
         {
             if (!System.Console.IsInputRedirected)
             {
-                throw new CliException(252, "corps attendu sur l'entrée standard (--body-stdin).");
+                throw new CliException(ExitCodes.UsageError, "corps attendu sur l'entrée standard (--body-stdin).");
             }
             return System.Console.In.ReadToEnd().TrimStart('\uFEFF');
         }
@@ -369,7 +369,7 @@ public static class InvokeCommand
         int separator = raw.IndexOf(':');
         if (separator <= 0)
         {
-            throw new CliException(252, $"valeur de --header invalide : {raw} (attendu \"Nom: valeur\").");
+            throw new CliException(ExitCodes.UsageError, $"valeur de --header invalide : {raw} (attendu \"Nom: valeur\").");
         }
         return new KeyValuePair<string, string>(raw[..separator].Trim(), raw[(separator + 1)..].Trim());
     }
@@ -391,7 +391,7 @@ public static class InvokeCommand
     {
         if (index + 1 >= args.Count)
         {
-            throw new CliException(252, $"valeur manquante pour {option}.");
+            throw new CliException(ExitCodes.UsageError, $"valeur manquante pour {option}.");
         }
         return args[++index];
     }

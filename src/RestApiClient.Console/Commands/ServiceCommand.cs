@@ -373,7 +373,7 @@ public static class ServiceCommand
         if (raw.TimedOut)
         {
             Terminal.Out("réponse : (délai dépassé)");
-            return 251;
+            return ExitCodes.Timeout;
         }
 
         Terminal.Out($"réponse : {raw.StatusCode} {reason} ({raw.DurationMs} ms)");

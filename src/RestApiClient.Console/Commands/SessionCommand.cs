@@ -9,7 +9,7 @@ public static class SessionCommand
     {
         if (args.Count == 0)
         {
-            throw new CliException(252, "sous-commande session manquante (start, end, current, list).");
+            throw new CliException(ExitCodes.UsageError, "sous-commande session manquante (start, end, current, list).");
         }
         if (SessionStore.Disabled)
         {
@@ -25,7 +25,7 @@ public static class SessionCommand
             "end" => End(store, rest, inactivity),
             "current" => Current(store, rest.Contains("--json"), inactivity),
             "list" => List(store, rest.Contains("--json"), inactivity),
-            _ => throw new CliException(252, $"sous-commande session inconnue : {sub}"),
+            _ => throw new CliException(ExitCodes.UsageError, $"sous-commande session inconnue : {sub}"),
         };
     }
 
@@ -33,19 +33,19 @@ public static class SessionCommand
     {
         if (args.Count > 1)
         {
-            throw new CliException(252, "usage : session start [<id>]");
+            throw new CliException(ExitCodes.UsageError, "usage : session start [<id>]");
         }
         var session = store.Create(args.Count == 1 ? args[0] : null, true);
         Terminal.Out(session.Id);
         Terminal.Diagnostic($"session démarrée : {session.Id}");
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static int End(SessionStore store, IReadOnlyList<string> args, int inactivityMinutes)
     {
         if (args.Count > 1)
         {
-            throw new CliException(252, "usage : session end [<id>]");
+            throw new CliException(ExitCodes.UsageError, "usage : session end [<id>]");
         }
         SessionInfo? target;
         if (args.Count == 1)
@@ -54,7 +54,7 @@ public static class SessionCommand
             if (target == null)
             {
                 Terminal.Diagnostic($"session inconnue : {args[0]} — rien à terminer.");
-                return 0;
+                return ExitCodes.Success;
             }
         }
         else
@@ -63,17 +63,17 @@ public static class SessionCommand
             if (target == null)
             {
                 Terminal.Diagnostic("aucune session active — rien à terminer.");
-                return 0;
+                return ExitCodes.Success;
             }
         }
         if (target.EndedAt != null)
         {
             Terminal.Diagnostic($"la session {target.Id} est déjà terminée.");
-            return 0;
+            return ExitCodes.Success;
         }
         store.End(target);
         Terminal.Diagnostic($"session terminée : {target.Id}");
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static int Current(SessionStore store, bool json, int inactivityMinutes)
@@ -82,19 +82,19 @@ public static class SessionCommand
         if (json)
         {
             Terminal.Out(active == null ? "null" : JsonSerializer.Serialize(ToView(active, inactivityMinutes), JsonDefaults.Output));
-            return 0;
+            return ExitCodes.Success;
         }
         if (active == null)
         {
             Terminal.Out("(aucune session active)");
-            return 0;
+            return ExitCodes.Success;
         }
         var remaining = active.LastActivityAt.AddMinutes(inactivityMinutes) - DateTime.UtcNow;
         Terminal.Out($"session    : {active.Id}");
         Terminal.Out($"début      : {active.StartedAt:yyyy-MM-ddTHH:mm:ssZ}");
         Terminal.Out($"activité   : {active.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}");
         Terminal.Out($"expiration : dans {Math.Max(0, (int)Math.Ceiling(remaining.TotalMinutes))} min");
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static int List(SessionStore store, bool json, int inactivityMinutes)
@@ -103,12 +103,12 @@ public static class SessionCommand
         if (json)
         {
             Terminal.Out(JsonSerializer.Serialize(sessions.Select(s => ToView(s, inactivityMinutes)).ToList(), JsonDefaults.Output));
-            return 0;
+            return ExitCodes.Success;
         }
         if (sessions.Count == 0)
         {
             Terminal.Out("(aucune session)");
-            return 0;
+            return ExitCodes.Success;
         }
         var now = DateTime.UtcNow;
         foreach (var session in sessions)
@@ -116,7 +116,7 @@ public static class SessionCommand
             var state = session.State(inactivityMinutes, now).ToString().ToLowerInvariant();
             Terminal.Out($"{session.Id}  {state,-7}  activité : {session.LastActivityAt:yyyy-MM-ddTHH:mm:ssZ}");
         }
-        return 0;
+        return ExitCodes.Success;
     }
 
     private static object ToView(SessionInfo session, int inactivityMinutes) => new

@@ -65,7 +65,7 @@ public static class Redactor
         {
             // Aucun séparateur à portée : seul un secret sans aucun séparateur
             // garde ses premiers caractères.
-            return secret.IndexOfAny(CredentialSeparators) < 0 ? secret[..5] + Mask : Mask;
+            return secret.IndexOfAny(CredentialSeparators) < 0 ? secret[..CredentialHintLength] + Mask : Mask;
         }
 
         int words = separator + 1;
@@ -76,7 +76,7 @@ public static class Redactor
 
         int masked = secret.Length - words;
 
-        return masked < CredentialHintMinimumLength ? secret[..words] + Mask : secret[..(words + 5)] + Mask;
+        return masked < CredentialHintMinimumLength ? secret[..words] + Mask : secret[..(words + CredentialHintLength)] + Mask;
     }
 
     /// <summary>

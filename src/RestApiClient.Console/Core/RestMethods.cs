@@ -12,7 +12,7 @@ public static class RestMethods {
     var normalized = method.Trim().ToUpperInvariant();
     if (System.Array.IndexOf(Known, normalized) < 0) {
       throw new CliException(
-        252,
+        ExitCodes.UsageError,
         $"méthode rest invalide : {method} (attendu : {string.Join(", ", Known)}).");
     }
     return normalized;
@@ -25,7 +25,7 @@ public static class RestMethods {
   public static List<string> ParseList(string raw) {
     raw = raw.Trim();
     if (raw.Replace(",", "").Trim().Length == 0) {
-      throw new CliException(252, "liste de méthodes vide.");
+      throw new CliException(ExitCodes.UsageError, "liste de méthodes vide.");
     }
     if (raw == "*") {
       return new List<string> { "*" };

@@ -29,7 +29,7 @@ public static class RestRunner {
     IReadOnlyCollection<ServiceCredential> maskedCredentials = traceCredentials ?? [credential];
     if (!System.Uri.TryCreate(url, System.UriKind.Absolute, out var uri)
       || (uri.Scheme != "http" && uri.Scheme != "https")) {
-      throw new CliException(250, "url invalide : " + Redactor.MaskSecretsIn(url, maskedCredentials));
+      throw new CliException(ExitCodes.ConfigurationError, "url invalide : " + Redactor.MaskSecretsIn(url, maskedCredentials));
     }
     // chemin envoyé comparé au chemin évalué : refusé avant tout envoi
     // s'il en diffère
@@ -37,7 +37,7 @@ public static class RestRunner {
     if (sentPath != RequestPath.Normalize(sentPath)
       || (judgedPath != null && !sentPath.EndsWith(judgedPath, System.StringComparison.Ordinal))) {
       throw new CliException(
-        250,
+        ExitCodes.ConfigurationError,
         "chemin envoyé différent du chemin évalué, appel abandonné : "
         + Redactor.MaskSecretsIn(sentPath, maskedCredentials));
     }
@@ -95,7 +95,7 @@ public static class RestRunner {
       }
       catch (System.Net.Http.HttpRequestException exception) {
         throw new CliException(
-          255,
+          ExitCodes.HttpError,
           "erreur de connexion http (" + uri.Host + ") : "
           + Redactor.MaskSecretsIn(exception.Message, maskedCredentials));
       }
@@ -115,23 +115,23 @@ public static class RestRunner {
         return null;
       case AuthMethodEnum.Basic: {
         if (credential?.UserName == null || credential.Password == null) {
-          throw new CliException(250, "identifiants basic incomplets (utilisateur/mot de passe).");
+          throw new CliException(ExitCodes.ConfigurationError, "identifiants basic incomplets (utilisateur/mot de passe).");
         }
         string encoded = System.Convert.ToBase64String(
           System.Text.Encoding.UTF8.GetBytes(credential.UserName + ":" + credential.Password));
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", encoded);
-        return ("Authorization", "Basic [REDACTED]");
+        return ("Authorization", "Basic " + Redactor.Mask);
       }
       case AuthMethodEnum.Bearer: {
         if (credential?.Token == null) {
-          throw new CliException(250, "jeton bearer absent.");
+          throw new CliException(ExitCodes.ConfigurationError, "jeton bearer absent.");
         }
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", credential.Token);
         return ("Authorization", Redactor.MaskCredential("Bearer", credential.Token));
       }
       default: {
         if (credential?.Token == null) {
-          throw new CliException(250, "clé d'api absente.");
+          throw new CliException(ExitCodes.ConfigurationError, "clé d'api absente.");
         }
         request.Headers.TryAddWithoutValidation(service.EffectiveApiKeyHeader, credential.Token);
         return (service.EffectiveApiKeyHeader, Redactor.MaskCredential(null, credential.Token));
