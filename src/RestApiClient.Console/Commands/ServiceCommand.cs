@@ -315,10 +315,9 @@ public static class ServiceCommand
         var (ns, local) = catalog.ResolveService(spec);
         string service = ns.Qualify(local);
         var serviceConfig = ns.Services[local];
-        var policy = ns.Policy;
         path = RequestPath.Require(path, "chemin de test");
 
-        var eval = PolicyEvaluator.Evaluate(policy, local, "GET", RequestPath.ForPolicy(path));
+        var eval = PolicyEvaluator.Evaluate(ns.Policy, local, "GET", RequestPath.ForPolicy(path));
 
         var store = SessionStore.Load();
         var session = store.Resolve(sessionId, catalog.GlobalDefaults.SessionInactivityMinutes);

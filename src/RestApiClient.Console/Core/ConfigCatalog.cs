@@ -46,7 +46,6 @@ public sealed class ConfigCatalog {
             }
         }
         Sort(namespaces);
-        ConfigCatalog catalog = new(root, namespaces);
         // Configuration restée dans l'ancien répertoire caché du répertoire courant : jamais chargée,
         // signalée lorsqu'aucun espace n'a été trouvé.
         string dotRoot = Path.Combine(System.Environment.CurrentDirectory, ConfigDirectory.LegacyDirectoryName);
@@ -54,7 +53,7 @@ public sealed class ConfigCatalog {
             Terminal.Diagnostic($"ancienne configuration détectée dans {dotRoot} (ignorée) — déplacer config.json, credentials.json et policies.json " +
                 $"vers {Path.Combine(ConfigDirectory.LocalRoot, ConfigNamespace.DefaultName)} (sessions/ et journaux de debug vers {ConfigDirectory.LogRoot}).");
         }
-        return catalog;
+        return new ConfigCatalog(root, namespaces);
     }
 
     public ConfigNamespace? Find(string name) => _namespaces.FirstOrDefault(ns => ns.Name == name);
@@ -95,8 +94,7 @@ public sealed class ConfigCatalog {
     /// <see cref="ExitCodes.ConfigurationError"/>.
     /// </summary>
     public (ConfigNamespace Namespace, string Name) ResolveService(string reference) {
-        (ConfigNamespace Namespace, string Name)? resolved = TryResolveService(reference);
-        return resolved ?? throw new CliException(ExitCodes.ConfigurationError, $"service inconnu : {reference} (voir `restapi-client service list`)");
+        return TryResolveService(reference) ?? throw new CliException(ExitCodes.ConfigurationError, $"service inconnu : {reference} (voir `restapi-client service list`)");
     }
 
     /// <summary>Variante non bloquante de <see cref="ResolveService"/>.</summary>
