@@ -5,13 +5,13 @@ namespace RestApiClient.Console.Commands;
 
 /// <summary>
 /// Commandes <c>policy</c> : gestion des règles par service.
-/// Code de sortie (spéc. 5.2.3) : 0 autorisé, 252 argument, <see cref="ExitCodes"/>.PolicyDecision
-/// (253) ou Deny (254) — pour <c>check</c>, servant de script de décision (spéc. E10).
+/// Code de sortie : 0 autorisé, 252 argument, <see cref="ExitCodes"/>.ApprovalRequired
+/// (253) ou Denied (254) — pour <c>check</c>, servant de script de décision.
 ///
 /// Les commandes de gestion (<c>allow</c>, <c>deny</c>, <c>remove</c>, <c>redact</c>) agissent sur
-/// le catalogue des configurations (spéc. 7.2, E14) : la règle est rangée dans l'espace où le
+/// le catalogue des configurations : la règle est rangée dans l'espace où le
 /// service se résout. Le motif de chemin est
-/// validé au vu de la norme R16 (spéc. 6.1, E03) : un motif qui ne peut correspondre à aucun
+/// validé : un motif qui ne peut correspondre à aucun
 /// chemin comparé (chemin relatif sans caractère joker de tête) est refusé — le chemin d'un appel
 /// commence toujours par <c>/</c>.
 /// </summary>
@@ -64,7 +64,7 @@ public static class PolicyCommand
 
     /// <summary>
     /// Les sous-commandes partageant une forme <c>&lt;service&gt; &lt;méthodes&gt;
-    /// &lt;motif&gt;</c>. <paramref name="validate"/> applique la norme R16 du motif pour les
+    /// &lt;motif&gt;</c>. <paramref name="validate"/> valide le motif pour les
     /// ajouts (<c>allow</c>, <c>deny</c>, <c>redact</c>) ; <c>remove</c> ne revalide pas, afin
     /// qu'une règle stockée puisse être supprimée telle qu'écrite via
     /// <see cref="PolicyStore"/>.<c>Remove</c>.
@@ -99,7 +99,7 @@ public static class PolicyCommand
 
     /// <summary>
     /// Forme de <c>policy redact</c> : <c>&lt;service&gt; &lt;méthodes&gt; &lt;motif&gt; [--mask
-    /// &lt;champ&gt;[:&lt;regex&gt;]]…</c> (spéc. 5.2.3, E10.1, E15). Les options <c>--mask</c>
+    /// &lt;champ&gt;[:&lt;regex&gt;]]…</c>. Les options <c>--mask</c>
     /// peuvent se mêler librement aux arguments positionnels. Sans <c>--mask</c>, aucune
     /// spécification de masquage n'est attachée à la règle.
     /// </summary>
@@ -132,9 +132,9 @@ public static class PolicyCommand
     }
 
     /// <summary>
-    /// Décision politique locale d'un triplet (spéc. 5.3.2). Code 0 si autorisé, 253 en
-    /// <c>policy-decision</c>, 254 en deny. Le chemin de l'interrogation est rejeté avec la même
-    /// norme R16 que celui d'un appel réel (spéc. 6.1, E03) — l'outil de diagnostic ne prétend pas
+    /// Décision politique locale d'un triplet. Code 0 si autorisé, 253 en
+    /// <c>unknown</c>, 254 en deny. Le chemin de l'interrogation est rejeté avec la même
+    /// validation que celui d'un appel réel — l'outil de diagnostic ne prétend pas
     /// décider sur un chemin que la plateforme bornerait différemment (la requête échouerait de
     /// toute façon, donc « autorisé » serait un faux positif).
     /// </summary>

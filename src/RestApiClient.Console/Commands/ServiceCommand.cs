@@ -7,11 +7,11 @@ namespace RestApiClient.Console.Commands;
 /// Commandes <c>service</c> : gestion des services cibles.
 ///
 /// <c>add</c> enregistre un service dans l'espace de configuration où son nom se résout pour
-/// l'écriture (spéc. 7.2) ; avec un préfixe <c>&lt;espace&gt;/</c>, il l'est dans l'espace
-/// correspondant. Les secrets entrent par l'entrée standard (spéc. 8.7, 7.4).
+/// l'écriture ; avec un préfixe <c>&lt;espace&gt;/</c>, il l'est dans l'espace
+/// correspondant. Les secrets entrent par l'entrée standard.
 ///
 /// <c>list</c> liste les services de toutes les configurations visibles,
-/// étiquetés par espace (spéc. 7.2). <c>remove</c>
+/// étiquetés par espace. <c>remove</c>
 /// supprime un service de sa configuration (déclaration et identifiants). <c>test</c> envoie une
 /// requête <c>GET</c> au service : la requête passe par la décision locale au même titre qu'un
 /// appel réel ; une décision <c>deny</c> est tracée dans le journal de session puis refusée,
@@ -46,10 +46,9 @@ public static class ServiceCommand
     }
 
     /// <summary>
-    /// Enregistre un service (spéc. 5.2.3). <c>--header</c>
-    /// répétable : en-têtes par défaut ajoutés à chaque appel (spéc. 5.2.7, 8.8.2).
-    /// <c>--auth</c> choisit le mode d'authentification
-    /// (spéc. 8.8.1) ; la clé d'API entre sur l'entrée standard comme les secrets.
+    /// Enregistre un service. <c>--header</c>
+    /// répétable : en-têtes par défaut ajoutés à chaque appel.
+    /// <c>--auth</c> choisit le mode d'authentification ; la clé d'API entre sur l'entrée standard comme les secrets.
     /// </summary>
     private static int Add(ConfigCatalog catalog, IReadOnlyList<string> args)
     {
@@ -125,7 +124,7 @@ public static class ServiceCommand
             throw new CliException(ExitCodes.UsageError, "valeur de --base-url invalide : " + url + " (url http/https attendue).");
         }
 
-        // Norme R16 (spéc. 6.1) du chemin de base : un chemin Windows absolu est refusé.
+        // Chemin de base : un chemin Windows absolu est refusé.
         if (basePath != null)
         {
             RequestPath.RejectWindowsAbsolute(basePath, "chemin de base (--base-path)");
@@ -177,8 +176,7 @@ public static class ServiceCommand
 
     /// <summary>
     /// Identifiant à enregistrer pour la méthode : <c>null</c> pour <c>none</c> (toute donnée
-    /// résiduelle est écartée par l'appelant). Les secrets entrent sur l'entrée standard
-    /// (spéc. 8.7, 7.4).
+    /// résiduelle est écartée par l'appelant). Les secrets entrent sur l'entrée standard.
     /// </summary>
     private static ServiceCredential? BuildCredential(
         AuthMethodEnum authMethod, string? userName, bool passwordFromStdin, bool tokenFromStdin, string? apiKeyHeader)
@@ -246,8 +244,7 @@ public static class ServiceCommand
     }
 
     /// <summary>
-    /// Liste des services de toutes les configurations visibles
-    /// (spéc. 7.2) ; chaque entrée est étiquetée par son espace.
+    /// Liste des services de toutes les configurations visibles ; chaque entrée est étiquetée par son espace.
     /// </summary>
     private static int List(ConfigCatalog catalog, bool json)
     {
@@ -281,11 +278,11 @@ public static class ServiceCommand
     private static string UrlPrefix(ServiceConfig service) => RestRunner.BuildUrl(service, "");
 
     /// <summary>
-    /// <c>service test</c> (spéc. E11) : envoie une requête <c>GET</c> au service sur le chemin
+    /// <c>service test</c> : envoie une requête <c>GET</c> au service sur le chemin
     /// donné (<c>/</c> par défaut). La requête passe par la décision locale au même titre qu'un
-    /// appel réel (spéc. 5.4.2) : en deny, la tentative est journalisée puis refusée (254) ;
+    /// appel réel : en deny, la tentative est journalisée puis refusée (254) ;
     /// sinon l'identifiant est résolu, l'appel exécuté et journalisé, et le code de sortie est
-    /// déduit du statut HTTP comme pour un appel (spéc. 5.5.2), 251 en cas de délai dépassé.
+    /// déduit du statut HTTP comme pour un appel, 251 en cas de délai dépassé.
     /// </summary>
     private static int Test(ConfigCatalog catalog, string? sessionId, IReadOnlyList<string> args)
     {

@@ -4,7 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 
 /// <summary>
 /// Référence de membre au format `[namespace/]name` — commun aux sources,
-/// services et exécutions (constats CCN-000-335).
+/// services et exécutions.
 /// </summary>
 public readonly record struct QualifiedName
 {

@@ -4,8 +4,7 @@ using System.Text.RegularExpressions;
 namespace RestApiClient.Console.Core;
 
 /// <summary>
-/// Masquage des éléments sensibles d'un appel avant sa trace ou son écho
-/// (contrat web-api : "URL, payload, headers").
+/// Masquage des éléments sensibles d'un appel (URL, corps, en-têtes) avant sa trace ou son écho.
 /// </summary>
 /// <remarks>
 /// Deux niveaux s'additionnent, sur la requête et la réponse de l'appel :
@@ -443,7 +442,7 @@ public static class Redactor
         }
 
         // Recouvrement ou jonction : une réponse est l'addition de ce que ses politiques
-        // masquent, pas une énumération mutuellement exclusive (ci_configuration §Masques).
+        // masquent, pas une énumération mutuellement exclusive.
         var merged = new List<(int Start, int End)>();
         foreach ((int start, int end) in ranges.OrderBy(range => range.Start).ThenBy(range => range.End))
         {

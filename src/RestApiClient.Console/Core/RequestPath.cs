@@ -1,15 +1,14 @@
 namespace RestApiClient.Console.Core;
 
 /// <summary>
-/// Chemin demandé à une API protocole (<c>api</c> et son <c>run</c>, cf.
-/// ci_commands.md) : normalisé puis validé, pour ne pas tomber sur le 403 généré
-/// par un chemin non canonique (`docs/guides/howto-register-api.md`, Authorization).
+/// Chemin demandé à une API : normalisé puis validé, pour ne pas tomber sur le 403 généré
+/// par un chemin non canonique.
 /// </summary>
 public static class RequestPath
 {
     /// <summary>Présence de <c>%2e</c>, <c>%2f</c> ou <c>%5c</c> : séparateur ou point
     /// encodés, soit exactement le contournement sanctionné par le serveur (politique
-    /// non canonique toujours refusée, 403 — contrats d'acceptation) → refus.</summary>
+    /// non canonique toujours refusée, 403) → refus.</summary>
     public static bool HasAmbiguousEncoding(string path) =>
         path.Contains("%2e", StringComparison.OrdinalIgnoreCase)
         || path.Contains("%2f", StringComparison.OrdinalIgnoreCase)
