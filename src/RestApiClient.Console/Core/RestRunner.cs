@@ -4,7 +4,7 @@ namespace RestApiClient.Console.Core;
 /// appel rest sortant : authentification configurée puis en-têtes par défaut
 /// </summary>
 public static class RestRunner {
-  /// <summary>url absolue du point d'accès base sans base-path plus chemin</summary>
+  /// <summary>url absolue : point d'accès de base, base-path puis chemin</summary>
   public static string BuildUrl(ServiceConfig service, string path) {
     var endpoint = service.BaseUrl.TrimEnd('/');
     var basePath = string.IsNullOrWhiteSpace(service.BasePath)
